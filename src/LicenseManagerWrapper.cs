@@ -25,56 +25,66 @@ internal class Module
   [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig | System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
   public static unsafe extern int GetVersionExA(_OSVERSIONINFOA *p0);
   
+  [DllImport("LicenseManager")]
   [System.Security.SuppressUnmanagedCodeSecurity]
   [System.Runtime.CompilerServices.SpecialName]
   [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig | System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
   public static unsafe extern CDralatraLicenseManager *ConstructLicenseManager(CDralatraLicenseManager *p0);
   
+  [DllImport("LicenseManager")]
   [System.Security.SuppressUnmanagedCodeSecurity]
   [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig | System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
   public static unsafe extern void *@new(uint p0);
   
+  [DllImport("LicenseManager")]
   [System.Security.SuppressUnmanagedCodeSecurity]
   [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig | System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
   public static unsafe extern void delete(void *p0);
   
+  [DllImport("LicenseManager")]
   [System.Security.SuppressUnmanagedCodeSecurity]
   [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig | System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
   public static unsafe extern void DestructLicenseManager(CDralatraLicenseManager *p0);
   
+  [DllImport("LicenseManager")]
   [System.Security.SuppressUnmanagedCodeSecurity]
   [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig | System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
   public static unsafe extern int NativeParseLicense(CDralatraLicenseManager *p0, sbyte *p1, int *p2, byte *p3, byte *p4, int *p5, byte *p6, bool *p7, double *p8, ushort *p9);
   
+  [DllImport("LicenseManager")]
   [System.Security.SuppressUnmanagedCodeSecurity]
   [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig | System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
   public static unsafe extern int NativeGenerateLicense(CDralatraLicenseManager *p0, int p1, byte p2, byte p3, int p4, byte p5, bool p6, byte p7, ushort p8, sbyte *p9, uint p10, bool p11);
   
+  [DllImport("LicenseManager")]
   [System.Security.SuppressUnmanagedCodeSecurity]
   [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig | System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
   public static unsafe extern int NativeReadLicenseFromRegistry(CDralatraLicenseManager *p0, int p1, byte p2, byte p3, sbyte *p4, uint p5, bool p6, bool p7);
   
+  [DllImport("LicenseManager")]
   [System.Security.SuppressUnmanagedCodeSecurity]
   [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig | System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
   public static unsafe extern int NativeRemoveLicenseFromRegistry(CDralatraLicenseManager *p0, int p1, byte p2, byte p3);
   
+  [DllImport("LicenseManager")]
   [System.Security.SuppressUnmanagedCodeSecurity]
   [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig | System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
   public static unsafe extern int NativeWriteLicenseToRegistry(CDralatraLicenseManager *p0, sbyte *p1);
   
+  [DllImport("LicenseManager")]
   [System.Security.SuppressUnmanagedCodeSecurity]
   [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig | System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
   public static unsafe extern int NativeCheckLicense(CDralatraLicenseManager *p0, sbyte *p1);
   
+  [DllImport("LicenseManager")]
   [System.Security.SuppressUnmanagedCodeSecurity]
   [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.PreserveSig | System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
   public static unsafe extern int NativeBufferHelper(void *p0, uint p1, void *p2);
   
   public static unsafe void *InterlockedExchangePointer(void **pp, void *pNew)
   {
-    // Pointers are cast to int for the exchange, which carries a pointer in full only where
-    // pointers are 32 bits wide.
-    return (void *)Module.InterlockedExchange((int *)pp, (int)pNew);
+    // The exchange is as wide as a pointer, so it carries a pointer in full on 32 and 64 bits.
+    return (void *)System.Threading.Interlocked.Exchange(ref *(IntPtr *)pp, (IntPtr)pNew);
   }
   
   public static uint GetDefaultFlags()
@@ -171,9 +181,14 @@ namespace Xceed.Licenser
   {
     private int m_errorCode;
     
+    public LicenseManagerWrapperException(int errorCode)
+    {
+      this.m_errorCode = errorCode;
+    }
+    
     /// <summary>
-    /// Read-only numeric code describing the native failure; m_errorCode is never assigned in this
-    /// class, so it reads 0 unless set elsewhere.
+    /// Read-only numeric code describing the native failure: the non-zero code the native function
+    /// returned.
     /// </summary>
     public int ErrorCode
     {
