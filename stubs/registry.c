@@ -24,6 +24,7 @@ LONG RegSetKeyValueA(HKEY key, LPCSTR subKey, LPCSTR name, DWORD type, const voi
 {
   char path[PATH], *p = Path(path, subKey, name);
   FILE *f;
+  int written;
   while ((p = strchr(p + 1, '/')))
   {
     *p = 0;
@@ -32,8 +33,8 @@ LONG RegSetKeyValueA(HKEY key, LPCSTR subKey, LPCSTR name, DWORD type, const voi
   }
   if (!(f = fopen(path, "wb")))
     return ERROR_ACCESS_DENIED;
-  size = fwrite(data, 1, size, f) == size;
-  return fclose(f) == 0 && size ? ERROR_SUCCESS : ERROR_ACCESS_DENIED;
+  written = fwrite(data, 1, size, f) == size;
+  return fclose(f) == 0 && written ? ERROR_SUCCESS : ERROR_ACCESS_DENIED;
 }
 
 LONG RegGetValueA(HKEY key, LPCSTR subKey, LPCSTR name, DWORD flags, DWORD *type, void *data, DWORD *size)
