@@ -125,9 +125,8 @@ namespace Xceed.Licenser
       {
         if (num != null)
         {
-          CDralatraLicenseManager *numPtr = Module.ConstructLicenseManager(num);
+          temp = Module.ConstructLicenseManager(num);
           flag = true;
-          temp = numPtr;
         }
         else
         {
