@@ -118,35 +118,35 @@ namespace Xceed.Licenser
     {
       // Allocates the 72-byte block the native manager occupies; construction happens separately
       // below, so allocation and construction can fail independently.
-      CDralatraLicenseManager *num = (CDralatraLicenseManager *)Module.@new(72);
-      bool flag = false;
-      CDralatraLicenseManager *temp;
+      CDralatraLicenseManager *block = (CDralatraLicenseManager *)Module.@new(72);
+      bool succeeded = false;
+      CDralatraLicenseManager *manager;
       try
       {
-        if (num != null)
+        if (block != null)
         {
-          temp = Module.ConstructLicenseManager(num);
-          flag = true;
+          manager = Module.ConstructLicenseManager(block);
+          succeeded = true;
         }
         else
         {
           // A null allocation leaves the wrapper with a null manager rather than throwing; calls
           // that use m_pxLicenseManager must cope with null.
-          temp = null;
-          flag = true;
+          manager = null;
+          succeeded = true;
         }
       }
       finally
       {
-        // flag stays false only if ConstructLicenseManager throws; the raw block is then freed
+        // succeeded stays false only if ConstructLicenseManager throws; the raw block is then freed
         // here so a failed construction does not leak it. On success or a null allocation the
         // block is kept or there is nothing to free.
-        if (!flag)
-          Module.delete(num);
+        if (!succeeded)
+          Module.delete(block);
       }
       // The field is assigned only after construction completes, so it holds either a fully built
       // manager or null, never a half-built one.
-      this.m_pxLicenseManager = temp;
+      this.m_pxLicenseManager = manager;
     }
     
     public void Dispose()
